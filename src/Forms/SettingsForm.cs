@@ -33,7 +33,7 @@ public sealed class SettingsForm : Form
 
         _businessName = new TextBox();
         _businessAddress = new TextBox { Multiline = true, Height = 72, ScrollBars = ScrollBars.None, AcceptsReturn = true, WordWrap = true };
-        _businessZip = new TextBox { PlaceholderText = "e.g. 49036", MaxLength = 10 };
+        _businessZip = new TextBox { MaxLength = 10 };
         _businessPhone = new TextBox();
         // This starts empty so NormalizeZip receives a non-null string even before LoadValues
         // runs.
@@ -49,7 +49,7 @@ public sealed class SettingsForm : Form
         _requireInsurance = Check("Require insurance");
         _requireId = Check("Require ID");
         _highlightAbandoned = Check("Highlight abandoned vehicles on yard board");
-        _impoundFolder = new TextBox { PlaceholderText = "e.g. C:\\Users\\Office\\Documents" };
+        _impoundFolder = new TextBox();
         _impoundCount = new Label { AutoSize = true, ForeColor = Theme.TextMuted, Font = Theme.FontSmall };
         _newAgency = new TextBox(); _newColor = new TextBox(); _newMake = new TextBox();
         _agencies = ListBoxEditor(); _colors = ListBoxEditor(); _makes = ListBoxEditor();
@@ -196,7 +196,6 @@ public sealed class SettingsForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Select the folder that contains your Impound Tracker .imp files",
-            UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(_impoundFolder.Text.Trim())
                 ? _impoundFolder.Text.Trim()
                 : Services.ImpoundTrackerFileLoader.GetDefaultImpoundFolder()
@@ -484,12 +483,9 @@ public sealed class SettingsForm : Form
         list.IntegralHeight = false;
         list.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
 
-        // Unknown categories fall back to "item" in the placeholder text.
-        var singular = category switch { "agency" => "agency", "color" => "color", "make" => "make", _ => "item" };
         input.Location = new Point(14, 124);
         input.Size = new Size(300, 34);
         input.Font = Theme.FontUi(10f);
-        input.PlaceholderText = "Add " + singular;
         var add = Theme.PrimaryButton("Add", 96);
         add.Location = new Point(326, 122);
         add.Anchor = AnchorStyles.Top | AnchorStyles.Left;

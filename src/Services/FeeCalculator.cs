@@ -14,7 +14,7 @@ public static class FeeCalculator
         if (start > storageEnd) start = storageEnd;
 
         var storageDays = Math.Max(0, (storageEnd - start).Days + 1);
-        var free = c.PayType == PayType.Customer ? s.FreeStorageDaysCustomer : s.FreeStorageDaysInsurance;
+        var free = c.PayType == PayType.CustomerPay ? s.FreeStorageDaysCustomer : s.FreeStorageDaysInsurance;
         var billableStorageDays = Math.Max(0, storageDays - free);
 
         var lines = new List<FeeLine>();

@@ -127,7 +127,7 @@ public static class UpdateChecker
             t = t[1..];
 
         // Empty entries are dropped, so "1..2" parses as 1.2.0.
-        var parts = t.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = t.Split('.').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         if (parts.Length < 2)
             return false;
         if (!int.TryParse(parts[0], out var major)) return false;
