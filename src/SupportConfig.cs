@@ -3,5 +3,5 @@ namespace TowBill;
 public static class SupportConfig
 {
     // Bug reports (Formspree).
-    public const string BugReportEndpoint = "https://formspree.io/f/YOUR_FORM_ID";
+    public static string BugReportEndpoint => Environment.GetEnvironmentVariable("TOWBILL_BUG_REPORT_URL") ?? "https://formspree.io/f/YOUR_FORM_ID";
 }

@@ -2,7 +2,7 @@ namespace TowBill.Billing;
 
 public static class BillingConfig
 {
-    public const string ApiBaseUrl = "https://billing-api.example";
+    public static string ApiBaseUrl => Environment.GetEnvironmentVariable("TOWBILL_BILLING_URL") ?? "https://billing-api.example";
 
     /// <summary>
     /// Trial length in days and offline grace period in hours.

@@ -25,7 +25,7 @@ public sealed class AppUpdateInfo
 /// </summary>
 public static class UpdateChecker
 {
-    public const string LatestJsonUrl = "https://www.app-updates.example/updates/latest.json";
+    public static string LatestJsonUrl => Environment.GetEnvironmentVariable("TOWBILL_UPDATE_URL") ?? "https://www.app-updates.example/updates/latest.json";
 
     /// <summary>e.g. <c>1.2.1</c> for message boxes and comparison with <c>latest.json</c>.</summary>
     public static string CurrentVersionString

@@ -21,7 +21,7 @@ namespace TowBill.Services
                 return VinDecodeResult.Fail("VIN must be exactly 17 characters.");
             }
 
-            var url = "https://vpic.nhtsa.dot.gov/api/vehicles/DecodeVin/"
+            var url = (Environment.GetEnvironmentVariable("TOWBILL_VPIC_URL") ?? "https://vpic.nhtsa.dot.gov/api/") + "vehicles/DecodeVin/"
                       + Uri.EscapeDataString(vin)
                       + "?format=json";
 
