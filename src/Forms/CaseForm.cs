@@ -729,6 +729,7 @@
                 using var form = new DocumentsForm(_app, _case.Id);
                 form.ShowDialog(this);
                 ReloadActivity();
+                ReloadPhotos();
             };
             var invoiceBtn = Theme.SecondaryButton("Invoice", 110);
             invoiceBtn.Click += (_, _) => PrintInvoice();
