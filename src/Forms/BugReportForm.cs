@@ -43,8 +43,7 @@ public sealed class BugReportForm : Form
             var l = Theme.MutedLabel(label);
             l.Location = new Point(20, y);
             field.Location = new Point(20, y + 22);
-            field.Size = new Size(500, height);
-            field.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            field.Height = height;
             card.Controls.Add(l);
             card.Controls.Add(field);
             y += height + 34;
@@ -52,6 +51,11 @@ public sealed class BugReportForm : Form
         Field("Summary", _summary, 28);
         Field("What happened? Steps to repeat it", _details, 150);
         Field("Your e-mail for a reply (optional)", _replyEmail, 28);
+        card.Resize += (_, _) =>
+        {
+            foreach (var field in new Control[] { _summary, _details, _replyEmail })
+                field.Width = card.ClientSize.Width - 40;
+        };
 
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 72, BackColor = Theme.Surface };
         var cancel = Theme.SecondaryButton("Cancel", 110);

@@ -1301,7 +1301,7 @@
 
         private void PositionBalanceLabel()
         {
-            _balanceLabel.Left = _btnDelete is { Visible: true } ? _btnDelete.Right + 16 : 20;
+            _balanceLabel.Left = _btnDelete is not null && !_isNew ? _btnDelete.Right + 16 : 20;
         }
 
         private void DeleteCase()

@@ -10,11 +10,11 @@ public sealed class MainForm : Form
 {
     private readonly AppServices _app;
     private readonly LicenseService _license;
-    private readonly TextBox _search = new() { Width = 260 };
-    private readonly ComboBox _statusFilter = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 190 };
+    private readonly TextBox _search = new() { Width = 220 };
+    private readonly ComboBox _statusFilter = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
     private readonly CheckBox _showAll = new() { Text = "Show released, picked up and scrapped", AutoSize = true };
     private readonly DataGridView _grid = new();
-    private readonly Label _count = new() { AutoSize = true };
+    private readonly Label _count = new() { AutoSize = true, UseMnemonic = false };
 
     public MainForm(AppServices app, LicenseService license)
     {
@@ -94,8 +94,8 @@ public sealed class MainForm : Form
         var search = Theme.MutedLabel("Search");
         search.Location = new Point(20, 23);
         _search.Location = new Point(80, 19);
-        _statusFilter.Location = new Point(352, 19);
-        _showAll.Location = new Point(556, 21);
+        _statusFilter.Location = new Point(312, 19);
+        _showAll.Location = new Point(496, 21);
         bar.Controls.AddRange(new Control[] { search, _search, _statusFilter, _showAll });
 
         var newCase = Theme.PrimaryButton("New case", 120);

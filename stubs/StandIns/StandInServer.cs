@@ -289,6 +289,10 @@ public sealed class StandInServer : IDisposable
         Send(ctx, 200, new { shopId = shop.ShopId, accessToken = shop.AccessToken });
     }
 
+    /// <summary>
+    /// No trial end is sent: the program keeps its own, so a stand-in that has just met an install
+    /// never lengthens a trial that already ran out on that machine.
+    /// </summary>
     private object Status(Shop shop)
     {
         var trialEnds = shop.RegisteredUtc.AddDays(TrialDays);
@@ -298,12 +302,11 @@ public sealed class StandInServer : IDisposable
         {
             status = trial ? "trial" : "locked",
             canUseApp = trial,
-            trialEndsUtc = trialEnds,
             currentPeriodEndUtc = (DateTime?)null,
             extraSeats = 0,
             totalSeats = 1,
             message = trial
-                ? $"Trial — {Math.Ceiling(left.TotalDays)} day(s) left."
+                ? "Trial — no subscription yet."
                 : "Trial ended. Subscribe to continue using Tow Bill.",
             email = shop.Email,
             shopName = shop.ShopName,
