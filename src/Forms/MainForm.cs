@@ -73,18 +73,7 @@ public sealed class MainForm : Form
             using var dialog = new BugReportForm();
             dialog.ShowDialog(this);
         };
-        var buttons = new[] { settings, subscription, bug };
-        header.Controls.AddRange(buttons);
-        header.Resize += (_, _) =>
-        {
-            var left = header.ClientSize.Width - 24;
-            foreach (var b in buttons)
-            {
-                left -= b.Width;
-                b.Location = new Point(left, 20);
-                left -= 10;
-            }
-        };
+        AlignRight(header, 24, 20, settings, subscription, bug);
         return header;
     }
 
@@ -104,19 +93,24 @@ public sealed class MainForm : Form
         open.Click += (_, _) => OpenSelected();
         var report = Theme.SecondaryButton("Abandoned report", 160);
         report.Click += (_, _) => AbandonedReport();
-        var buttons = new[] { newCase, open, report };
-        bar.Controls.AddRange(buttons);
-        bar.Resize += (_, _) =>
+        AlignRight(bar, 20, 13, newCase, open, report);
+        return bar;
+    }
+
+    /// <summary>Keeps the buttons in a row at the panel's right edge, the first one rightmost.</summary>
+    private static void AlignRight(Panel panel, int margin, int top, params Button[] buttons)
+    {
+        panel.Controls.AddRange(buttons);
+        panel.Resize += (_, _) =>
         {
-            var left = bar.ClientSize.Width - 20;
+            var left = panel.ClientSize.Width - margin;
             foreach (var b in buttons)
             {
                 left -= b.Width;
-                b.Location = new Point(left, 13);
+                b.Location = new Point(left, top);
                 left -= 10;
             }
         };
-        return bar;
     }
 
     private void BuildGrid()
