@@ -21,16 +21,7 @@ public sealed class BugReportForm : Form
         MinimizeBox = false;
         MaximizeBox = false;
 
-        var header = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = Theme.Header };
-        header.Controls.Add(new Label { Text = "Report a bug", ForeColor = Color.White, Font = Theme.FontTitle, AutoSize = true, Location = new Point(24, 14) });
-        header.Controls.Add(new Label
-        {
-            Text = "Tell us what happened; the app version and this PC's name are sent with it.",
-            ForeColor = Theme.TextOnDark,
-            Font = Theme.FontSmall,
-            AutoSize = true,
-            Location = new Point(26, 50)
-        });
+        var header = Theme.HeaderBar("Report a bug", "Tell us what happened; the app version and this PC's name are sent with it.");
 
         var card = Theme.Card();
         card.Dock = DockStyle.Fill;
@@ -62,12 +53,7 @@ public sealed class BugReportForm : Form
         cancel.DialogResult = DialogResult.Cancel;
         _send = Theme.PrimaryButton("Send report", 140);
         _send.Click += async (_, _) => await SendAsync();
-        bottom.Controls.AddRange(new Control[] { cancel, _send });
-        bottom.Resize += (_, _) =>
-        {
-            cancel.Location = new Point(bottom.ClientSize.Width - cancel.Width - 24, 16);
-            _send.Location = new Point(cancel.Left - _send.Width - 12, 16);
-        };
+        Theme.AlignRight(bottom, 24, 16, cancel, _send);
         CancelButton = cancel;
 
         Controls.Add(body);

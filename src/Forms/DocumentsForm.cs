@@ -36,16 +36,7 @@ public sealed class DocumentsForm : Form
         Font = Theme.FontUi(9.5f);
         BackColor = Theme.ContentBg;
 
-        var header = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = Theme.Header };
-        header.Controls.Add(new Label { Text = "PDFs & files", UseMnemonic = false, ForeColor = Theme.TextOnDark, Font = Theme.FontTitle, AutoSize = true, Location = new Point(24, 12) });
-        header.Controls.Add(new Label
-        {
-            Text = $"Case {c.CaseNumber}  ·  {c.VehicleLabel}",
-            ForeColor = Color.FromArgb(203, 213, 225),
-            Font = Theme.FontUi(9f),
-            AutoSize = true,
-            Location = new Point(26, 48)
-        });
+        var header = Theme.HeaderBar("PDFs & files", $"Case {c.CaseNumber}  ·  {c.VehicleLabel}");
 
         _list.Columns.Add("File", 300);
         _list.Columns.Add("Kind", 80);
@@ -75,8 +66,8 @@ public sealed class DocumentsForm : Form
         remove.Click += (_, _) => RemoveSelected();
         var close = Theme.SecondaryButton("Close", 100);
         close.DialogResult = DialogResult.Cancel;
-        bottom.Controls.AddRange(new Control[] { add, open, remove, close });
-        bottom.Resize += (_, _) => close.SetBounds(bottom.ClientSize.Width - close.Width - 20, 17, close.Width, close.Height);
+        bottom.Controls.AddRange(new Control[] { add, open, remove });
+        Theme.AlignRight(bottom, 20, 17, close);
         CancelButton = close;
 
         Controls.Add(content);

@@ -14,7 +14,7 @@ public sealed class MainForm : Form
     private readonly ComboBox _statusFilter = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
     private readonly CheckBox _showAll = new() { Text = "Show released, picked up and scrapped", AutoSize = true };
     private readonly DataGridView _grid = new();
-    private readonly Label _count = new() { AutoSize = true, UseMnemonic = false };
+    private readonly Label _count = Theme.HeaderSubtitle("");
 
     public MainForm(AppServices app, LicenseService license)
     {
@@ -52,11 +52,7 @@ public sealed class MainForm : Form
 
     private Panel BuildHeader()
     {
-        var header = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = Theme.Header };
-        header.Controls.Add(new Label { Text = "Yard board", ForeColor = Color.White, Font = Theme.FontTitle, AutoSize = true, Location = new Point(24, 14) });
-        _count.ForeColor = Color.FromArgb(250, 204, 21);
-        _count.Font = Theme.FontUi(9f, FontStyle.Bold);
-        _count.Location = new Point(26, 48);
+        var header = Theme.HeaderBar("Yard board");
         header.Controls.Add(_count);
 
         var settings = Theme.SecondaryButton("Settings", 110);
@@ -73,7 +69,7 @@ public sealed class MainForm : Form
             using var dialog = new BugReportForm();
             dialog.ShowDialog(this);
         };
-        AlignRight(header, 24, 20, settings, subscription, bug);
+        Theme.AlignRight(header, 24, 20, settings, subscription, bug);
         return header;
     }
 
@@ -93,24 +89,8 @@ public sealed class MainForm : Form
         open.Click += (_, _) => OpenSelected();
         var report = Theme.SecondaryButton("Abandoned report", 160);
         report.Click += (_, _) => AbandonedReport();
-        AlignRight(bar, 20, 13, newCase, open, report);
+        Theme.AlignRight(bar, 20, 13, newCase, open, report);
         return bar;
-    }
-
-    /// <summary>Keeps the buttons in a row at the panel's right edge, the first one rightmost.</summary>
-    private static void AlignRight(Panel panel, int margin, int top, params Button[] buttons)
-    {
-        panel.Controls.AddRange(buttons);
-        panel.Resize += (_, _) =>
-        {
-            var left = panel.ClientSize.Width - margin;
-            foreach (var b in buttons)
-            {
-                left -= b.Width;
-                b.Location = new Point(left, top);
-                left -= 10;
-            }
-        };
     }
 
     private void BuildGrid()

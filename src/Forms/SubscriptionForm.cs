@@ -25,16 +25,7 @@ public sealed class SubscriptionForm : Form
         MinimizeBox = false;
         MaximizeBox = false;
 
-        var header = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = Theme.Header };
-        header.Controls.Add(new Label { Text = "Subscription", ForeColor = Color.White, Font = Theme.FontTitle, AutoSize = true, Location = new Point(24, 14) });
-        header.Controls.Add(new Label
-        {
-            Text = $"{BillingConfig.BasePriceMonthly:C}/month for one seat  ·  {BillingConfig.ExtraSeatPriceMonthly:C}/month each extra seat",
-            ForeColor = Color.FromArgb(250, 204, 21),
-            Font = Theme.FontUi(9f, FontStyle.Bold),
-            AutoSize = true,
-            Location = new Point(26, 50)
-        });
+        var header = Theme.HeaderBar("Subscription", $"{BillingConfig.BasePriceMonthly:C}/month for one seat  ·  {BillingConfig.ExtraSeatPriceMonthly:C}/month each extra seat");
 
         var card = Theme.Card();
         card.Dock = DockStyle.Fill;
@@ -88,8 +79,7 @@ public sealed class SubscriptionForm : Form
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 72, BackColor = Theme.Surface };
         var close = Theme.SecondaryButton("Close", 110);
         close.DialogResult = DialogResult.Cancel;
-        bottom.Controls.Add(close);
-        bottom.Resize += (_, _) => close.Location = new Point(bottom.ClientSize.Width - close.Width - 24, 16);
+        Theme.AlignRight(bottom, 24, 16, close);
         CancelButton = close;
 
         Controls.Add(body);
