@@ -10,6 +10,8 @@ internal static class Program
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        Application.ThreadException += (_, e) =>
+            MessageBox.Show(e.Exception.Message, "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
         var app = new AppServices();
         var license = new LicenseService();

@@ -138,10 +138,11 @@ FROM cases c WHERE c.id = $id;";
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT COUNT(*) FROM cases WHERE case_number LIKE $p;";
         cmd.Parameters.AddWithValue("$p", prefix + "-%");
-        // The next number is the count of today's cases plus one, so deleting one of today's cases
-        // makes the next number repeat an existing one, and two callers running at once can get
-        // the same number; CaseNumberExists can be used to check.
+        // The next number starts at the count of today's cases plus one and steps past numbers
+        // already taken (a delete leaves a gap); two callers running at once can still get the
+        // same number.
         var n = Convert.ToInt32(cmd.ExecuteScalar()) + 1;
+        while (CaseNumberExists($"{prefix}-{n:D3}")) n++;
         // D3 pads to three digits but does not cap them, so the 1000th case of a day becomes
         // "-1000".
         return $"{prefix}-{n:D3}";

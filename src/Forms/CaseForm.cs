@@ -516,6 +516,7 @@
                 Width = 96,
                 Height = 58,
                 Margin = new Padding(0, 0, 10, 0),
+                Padding = new Padding(2),
                 Cursor = Cursors.Hand,
                 Tag = photo,
                 BackColor = Color.White
@@ -532,8 +533,7 @@
                 Dock = DockStyle.Fill,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 BackColor = Color.FromArgb(241, 245, 249),
-                Margin = new Padding(0),
-                Padding = new Padding(2)
+                Margin = new Padding(0)
             };
             try
             {
@@ -669,7 +669,7 @@
 
         private Control BuildFeesCard()
         {
-            const int feesCardHeight = 312;
+            const int feesCardHeight = 376;
             var card = Theme.Card();
             card.Width = 640;
             card.Height = feesCardHeight;
@@ -682,7 +682,7 @@
             var options = new FlowLayoutPanel
             {
                 Location = new Point(20, 52),
-                Size = new Size(600, 72),
+                Size = new Size(600, 108),
                 WrapContents = true
             };
             foreach (var c in new Control[] { Labeled(_truckHours, "Truck hrs"), Labeled(_driverHours, "Driver hrs"), _secondTruck, _secondDriver, _afterHours, _adminFee, _fuel, _gate, Labeled(_discount, "Discount $") })
@@ -692,12 +692,12 @@
             }
 
             card.Controls.Add(options);
-            _feeLines.Location = new Point(20, 132);
+            _feeLines.Location = new Point(20, 168);
             _feeLines.Size = new Size(600, 110);
             _feeLines.Font = Theme.FontUi(9.5F);
             card.Controls.Add(_feeLines);
-            _feeTotals.Location = new Point(20, 252);
-            _feeTotals.Size = new Size(600, 44);
+            _feeTotals.Location = new Point(20, 288);
+            _feeTotals.Size = new Size(600, 72);
             _feeTotals.Font = Theme.FontUi(10F, FontStyle.Bold);
             card.Controls.Add(_feeTotals);
             return card;

@@ -136,7 +136,7 @@ public sealed class MainForm : Form
     {
         var settings = _app.Settings.Get();
         CaseStatus? filter = _statusFilter.SelectedIndex > 0 ? (CaseStatus)(_statusFilter.SelectedIndex - 1) : null;
-        var cases = _app.Cases.GetBoardCases(_search.Text, filter, onLotOnly: !_showAll.Checked);
+        var cases = _app.Cases.GetBoardCases(_search.Text, filter, onLotOnly: filter is null && !_showAll.Checked);
 
         _grid.Rows.Clear();
         foreach (var c in cases)

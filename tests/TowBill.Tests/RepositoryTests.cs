@@ -54,4 +54,18 @@ public class RepositoryTests
         Assert.Empty(app.Cases.GetDocuments(id));
         Assert.False(Directory.Exists(folder));
     }
+
+    [Fact]
+    public void AfterADeleteTheNextCaseNumberIsFreeAndSaves()
+    {
+        var app = TestApp.Fresh();
+        VehicleCase New() => new() { CaseNumber = app.Cases.NextCaseNumber(), TowDate = DateTime.Today, StorageStartDate = DateTime.Today };
+        var first = app.Cases.Insert(New(), "Case created.");
+        app.Cases.Insert(New(), "Case created.");
+        app.Cases.Delete(first);
+
+        var id = app.Cases.Insert(New(), "Case created.");
+
+        Assert.Equal(DateTime.Today.ToString("yyyyMMdd") + "-003", app.Cases.GetById(id)!.CaseNumber);
+    }
 }

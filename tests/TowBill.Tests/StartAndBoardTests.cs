@@ -1,5 +1,8 @@
+using System.Windows.Forms;
 using TowBill.Billing;
+using TowBill.Forms;
 using TowBill.Models;
+using TowBill.Services;
 
 namespace TowBill.Tests;
 
@@ -66,5 +69,21 @@ public class StartAndBoardTests
         settings.AbandonedDays = 4;
         app.Settings.Save(settings);
         Assert.Equal(new[] { old, atLimit, held }, app.Cases.GetAbandonedCandidates(settings).Select(c => c.Id));
+    }
+
+    [Fact]
+    public void BoardShowsAPickedStatusWhateverTheLotTick()
+    {
+        var app = TestApp.Fresh();
+        app.Cases.Insert(new VehicleCase { Status = CaseStatus.Released, TowDate = DateTime.Today, StorageStartDate = DateTime.Today }, "Case created.");
+        app.Cases.Insert(new VehicleCase { Status = CaseStatus.OnLot, TowDate = DateTime.Today, StorageStartDate = DateTime.Today }, "Case created.");
+        using var form = new MainForm(app, new LicenseService());
+        IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        var grid = All(form).OfType<DataGridView>().Single();
+        Assert.Equal(1, grid.Rows.Count);
+
+        All(form).OfType<ComboBox>().Single().SelectedItem = CaseWorkflow.StatusLabel(CaseStatus.Released);
+
+        Assert.Equal(CaseWorkflow.StatusLabel(CaseStatus.Released), grid.Rows.Cast<DataGridViewRow>().Single().Cells[6].Value);
     }
 }
