@@ -10,9 +10,6 @@ public class CaseDialogTests
     private static long NewCase(AppServices app) =>
         app.Cases.Insert(new VehicleCase { TowDate = DateTime.Today, StorageStartDate = DateTime.Today }, "Case created.");
 
-    private static IEnumerable<Control> All(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
     private static string NewFile(string name, long length)
     {
         var path = Path.Combine(AppPaths.Root, name);
@@ -28,7 +25,7 @@ public class CaseDialogTests
         var id = NewCase(app);
         var before = app.Cases.GetBoardCases().Single().Balance;
         using var form = new PaymentForm(app, id);
-        Assert.Equal(before, All(form).OfType<NumericUpDown>().Single().Value);
+        Assert.Equal(before, TestApp.All(form).OfType<NumericUpDown>().Single().Value);
 
         Assert.NotNull(form.Record(0m, "Cash", ""));
         Assert.Empty(app.Cases.GetPayments(id));
@@ -56,7 +53,7 @@ public class CaseDialogTests
         Assert.Equal(DocumentKind.Other, docs.Single(d => d.FileName == "notes.txt").Kind);
         Assert.All(docs, d => Assert.Equal(AppPaths.CaseDocumentsFolder(id), Path.GetDirectoryName(d.StoredPath)));
         Assert.All(docs, d => Assert.True(File.Exists(d.StoredPath)));
-        var rows = All(form).OfType<ListView>().Single().Items.Cast<ListViewItem>()
+        var rows = TestApp.All(form).OfType<ListView>().Single().Items.Cast<ListViewItem>()
             .Select(r => $"{r.SubItems[0].Text}|{r.SubItems[1].Text}|{r.SubItems[3].Text}").ToList();
         Assert.Contains("title.pdf|PDF|3 B", rows);
         Assert.Contains("notes.txt|Other|2 KB", rows);

@@ -78,11 +78,10 @@ public class StartAndBoardTests
         app.Cases.Insert(new VehicleCase { Status = CaseStatus.Released, TowDate = DateTime.Today, StorageStartDate = DateTime.Today }, "Case created.");
         app.Cases.Insert(new VehicleCase { Status = CaseStatus.OnLot, TowDate = DateTime.Today, StorageStartDate = DateTime.Today }, "Case created.");
         using var form = new MainForm(app, new LicenseService());
-        IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-        var grid = All(form).OfType<DataGridView>().Single();
+        var grid = TestApp.All(form).OfType<DataGridView>().Single();
         Assert.Equal(1, grid.Rows.Count);
 
-        All(form).OfType<ComboBox>().Single().SelectedItem = CaseWorkflow.StatusLabel(CaseStatus.Released);
+        TestApp.All(form).OfType<ComboBox>().Single().SelectedItem = CaseWorkflow.StatusLabel(CaseStatus.Released);
 
         Assert.Equal(CaseWorkflow.StatusLabel(CaseStatus.Released), grid.Rows.Cast<DataGridViewRow>().Single().Cells[6].Value);
     }

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using TowBill;
 
 // AppPaths.Root is one static folder, so tests run one at a time.
@@ -13,4 +14,8 @@ public static class TestApp
         AppPaths.Root = Path.Combine(Path.GetTempPath(), "towbill-tests", Guid.NewGuid().ToString("N"));
         return new AppServices();
     }
+
+    /// <summary>Every control under the form, at any depth.</summary>
+    public static IEnumerable<Control> All(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 }
