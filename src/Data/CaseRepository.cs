@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Data;
 using Microsoft.Data.Sqlite;
 using TowBill.Models;
@@ -287,7 +288,7 @@ LIMIT 1;";
             {
                 Id = reader.GetInt64(0),
                 CaseId = reader.GetInt64(1),
-                PaidAtUtc = DateTime.Parse(reader.GetString(2)),
+                PaidAtUtc = DateTime.Parse(reader.GetString(2), null, DateTimeStyles.RoundtripKind),
                 Amount = reader.GetDecimal(3),
                 Method = reader.GetString(4),
                 Note = reader.GetString(5)
@@ -332,7 +333,7 @@ VALUES ($caseId, $paidAt, $amount, $method, $note);";
             {
                 Id = reader.GetInt64(0),
                 CaseId = reader.GetInt64(1),
-                AtUtc = DateTime.Parse(reader.GetString(2)),
+                AtUtc = DateTime.Parse(reader.GetString(2), null, DateTimeStyles.RoundtripKind),
                 Message = reader.GetString(3)
             });
         }
@@ -364,7 +365,7 @@ VALUES ($caseId, $paidAt, $amount, $method, $note);";
                 FileName = reader.GetString(2),
                 StoredPath = reader.GetString(3),
                 Kind = (DocumentKind)reader.GetInt32(4),
-                AddedUtc = DateTime.Parse(reader.GetString(5)),
+                AddedUtc = DateTime.Parse(reader.GetString(5), null, DateTimeStyles.RoundtripKind),
                 SizeBytes = reader.GetInt64(6)
             });
         }
@@ -539,12 +540,12 @@ VALUES ($caseId, $name, $path, $kind, $added, $size);";
             DocIdReceived = reader.GetInt32(reader.GetOrdinal("doc_id")) == 1,
             ReleaseOverrideReason = reader.GetString(reader.GetOrdinal("release_override_reason")),
         };
-        var af = S(reader, "abandoned_flagged_utc"); c.AbandonedFlaggedUtc = af is null ? null : DateTime.Parse(af);
-        var rl = S(reader, "released_utc"); c.ReleasedUtc = rl is null ? null : DateTime.Parse(rl);
-        var pu = S(reader, "picked_up_utc"); c.PickedUpUtc = pu is null ? null : DateTime.Parse(pu);
-        var di = S(reader, "disposed_utc"); c.DisposedUtc = di is null ? null : DateTime.Parse(di);
-        c.CreatedUtc = DateTime.Parse(reader.GetString(reader.GetOrdinal("created_utc")));
-        c.UpdatedUtc = DateTime.Parse(reader.GetString(reader.GetOrdinal("updated_utc")));
+        var af = S(reader, "abandoned_flagged_utc"); c.AbandonedFlaggedUtc = af is null ? null : DateTime.Parse(af, null, DateTimeStyles.RoundtripKind);
+        var rl = S(reader, "released_utc"); c.ReleasedUtc = rl is null ? null : DateTime.Parse(rl, null, DateTimeStyles.RoundtripKind);
+        var pu = S(reader, "picked_up_utc"); c.PickedUpUtc = pu is null ? null : DateTime.Parse(pu, null, DateTimeStyles.RoundtripKind);
+        var di = S(reader, "disposed_utc"); c.DisposedUtc = di is null ? null : DateTime.Parse(di, null, DateTimeStyles.RoundtripKind);
+        c.CreatedUtc = DateTime.Parse(reader.GetString(reader.GetOrdinal("created_utc")), null, DateTimeStyles.RoundtripKind);
+        c.UpdatedUtc = DateTime.Parse(reader.GetString(reader.GetOrdinal("updated_utc")), null, DateTimeStyles.RoundtripKind);
         return c;
     }
 }

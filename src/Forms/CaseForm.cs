@@ -457,7 +457,12 @@
         /// </summary>
         private void ReloadPhotos()
         {
-            foreach (Control c in _photoStrip.Controls) c.Dispose();
+            foreach (var c in _photoStrip.Controls.Cast<Control>().ToList())
+            {
+                foreach (var pb in c.Controls.OfType<PictureBox>()) pb.Image?.Dispose();
+                c.Dispose();
+            }
+
             _photoStrip.Controls.Clear();
             _selectedPhoto = null;
 
@@ -858,6 +863,14 @@
 
         private void UpdateStatusStepper()
         {
+            // The old steps and their fonts are disposed, not just removed, so redraws release them.
+            foreach (var c in _statusStepper.Controls.Cast<Control>().ToList())
+            {
+                var font = c.Font;
+                c.Dispose();
+                font.Dispose();
+            }
+
             _statusStepper.Controls.Clear();
             var items = new (CaseStatus status, string text)[]
             {
@@ -996,7 +1009,6 @@
                     _gate.Checked = true;
                 }
             };
-            _status.SelectedIndexChanged += (_, _) => UpdateStatusStepper();
         }
 
         /// <summary>
@@ -1214,6 +1226,9 @@
             _scrappedAt.MouseUp += (_, _) => RecalculateFees();
             _payType.SelectedIndexChanged += (_, _) => RecalculateFees();
             _status.SelectedIndexChanged += (_, _) => RecalculateFees();
+            // Wired after the recalculation, which copies the picked status into _case, so the
+            // stepper highlights the new status rather than the one before.
+            _status.SelectedIndexChanged += (_, _) => UpdateStatusStepper();
         }
 
         /// <summary>
@@ -1338,7 +1353,7 @@
         /// <summary>
         /// For an unsaved case this asks to save and returns false if the user declines or the save
         /// fails; for a saved case it silently writes the form to the store before any payment,
-        /// file or print action runs.
+        /// file or print action runs, and returns false, as Save does, when the case number is blank.
         /// </summary>
         private bool EnsureSavedForSideActions()
         {
@@ -1350,6 +1365,12 @@
             }
 
             ApplyToCase();
+            if (string.IsNullOrWhiteSpace(_case.CaseNumber))
+            {
+                MessageBox.Show(this, "Case number is required.", "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
+            }
+
             // This update passes no activity message, unlike Save, which logs "Case updated.".
             _app.Cases.Update(_case);
             // Reloading replaces _case with the stored copy so values such as PaidTotal come from

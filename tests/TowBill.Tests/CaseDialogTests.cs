@@ -1,10 +1,14 @@
+using System.Drawing;
 using System.Windows.Forms;
 using TowBill.Forms;
 using TowBill.Models;
 
 namespace TowBill.Tests;
 
-/// <summary>The payment and files dialogs through their own OK and Add paths; needs a display (Xvfb).</summary>
+/// <summary>
+/// The payment and files dialogs through their own OK and Add paths, and the case screen's status
+/// steps; needs a display (Xvfb).
+/// </summary>
 public class CaseDialogTests
 {
     private static long NewCase(AppServices app) =>
@@ -76,5 +80,18 @@ public class CaseDialogTests
         Assert.Contains("scan.pdf: File exceeds 12 MB limit.", refused);
         Assert.Equal("title.pdf", Assert.Single(app.Cases.GetDocuments(id)).FileName);
         Assert.Single(Directory.GetFiles(AppPaths.CaseDocumentsFolder(id)));
+    }
+
+    [Fact]
+    public void PickingAStatusOnTheCaseScreenHighlightsItsStep()
+    {
+        var app = TestApp.Fresh();
+        using var form = new CaseForm(app, NewCase(app));
+        Label Step(string text) => TestApp.All(form).OfType<Label>().Single(l => l.Parent is FlowLayoutPanel && l.Text == text);
+
+        TestApp.All(form).OfType<ComboBox>().Single(c => c.Items.Contains("Released")).SelectedIndex = (int)CaseStatus.Released;
+
+        Assert.Equal(Color.White, Step("Released").ForeColor);
+        Assert.NotEqual(Color.White, Step("On lot").ForeColor);
     }
 }
