@@ -1408,6 +1408,12 @@
             // The form is applied first so CanRelease sees the document boxes and override reason
             // as currently ticked and typed.
             ApplyToCase();
+            if (string.IsNullOrWhiteSpace(_case.CaseNumber))
+            {
+                MessageBox.Show(this, "Case number is required.", "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
             var settings = _app.Settings.Get();
             if (status is CaseStatus.ReadyForRelease or CaseStatus.Released or CaseStatus.PickedUp)
             {
@@ -1453,9 +1459,12 @@
             UpdateStatusStepper();
             UpdateVehicleBanner();
             RecalculateFees();
-            // A new case is inserted through Save; an existing one is updated with a status
-            // activity entry.
-            if (_case.Id == 0) Save(close: false);
+            // A new case is inserted through Save, and a failed save ends here without the status
+            // message; an existing one is updated with a status activity entry.
+            if (_case.Id == 0)
+            {
+                if (!Save(close: false)) return;
+            }
             else
             {
                 _app.Cases.Update(_case, "Status set to " + CaseWorkflow.StatusLabel(status) + ".");
