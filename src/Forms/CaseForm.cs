@@ -1262,6 +1262,14 @@
             _case.ChargesTotal = breakdown.Total;
         }
 
+        /// <summary>Warns and returns true when the case number applied to _case is blank.</summary>
+        private bool CaseNumberMissing()
+        {
+            if (!string.IsNullOrWhiteSpace(_case.CaseNumber)) return false;
+            MessageBox.Show(this, "Case number is required.", "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return true;
+        }
+
         /// <summary>
         /// Returns true only when the insert or update succeeded, so callers can stop a side action
         /// on failure.
@@ -1269,11 +1277,7 @@
         private bool Save(bool close)
         {
             ApplyToCase();
-            if (string.IsNullOrWhiteSpace(_case.CaseNumber))
-            {
-                MessageBox.Show(this, "Case number is required.", "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return false;
-            }
+            if (CaseNumberMissing()) return false;
 
             try
             {
@@ -1365,11 +1369,7 @@
             }
 
             ApplyToCase();
-            if (string.IsNullOrWhiteSpace(_case.CaseNumber))
-            {
-                MessageBox.Show(this, "Case number is required.", "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return false;
-            }
+            if (CaseNumberMissing()) return false;
 
             // This update passes no activity message, unlike Save, which logs "Case updated.".
             _app.Cases.Update(_case);
@@ -1408,11 +1408,7 @@
             // The form is applied first so CanRelease sees the document boxes and override reason
             // as currently ticked and typed.
             ApplyToCase();
-            if (string.IsNullOrWhiteSpace(_case.CaseNumber))
-            {
-                MessageBox.Show(this, "Case number is required.", "Tow Bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
+            if (CaseNumberMissing()) return;
 
             var settings = _app.Settings.Get();
             if (status is CaseStatus.ReadyForRelease or CaseStatus.Released or CaseStatus.PickedUp)
