@@ -347,7 +347,7 @@ public sealed class SettingsForm : Form
     }
     private Control BuildBusinessCard()
     {
-        var card = (Control)SectionCard("Business", "Printed on invoices and receipts", Color.FromArgb(37, 99, 235));
+        var card = SectionCard("Business", "Printed on invoices and receipts", Color.FromArgb(37, 99, 235));
         card.Height = 330;
         card.Margin = new Padding(0, 0, 0, 14);
 
