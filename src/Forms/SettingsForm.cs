@@ -7,7 +7,7 @@ public sealed class SettingsForm : Form
 {
     private readonly AppServices _app;
     private readonly TextBox _businessName, _businessAddress, _businessZip, _businessPhone;
-    private string _loadedZip;
+    private string _lastSeededZip;
     private readonly NumericUpDown _truckRate, _driverRate, _secondTruck, _secondDriver, _storageRate;
     private readonly NumericUpDown _admin, _fuel, _gate, _afterHours, _freeCustomer, _freeInsurance, _abandonedDays;
     private readonly CheckBox _requireTitle, _requirePlates, _requireInsurance, _requireId;
@@ -37,7 +37,7 @@ public sealed class SettingsForm : Form
         _businessPhone = new TextBox();
         // This starts empty so NormalizeZip receives a non-null string even before LoadValues
         // runs.
-        _loadedZip = "";
+        _lastSeededZip = "";
 
         _truckRate = Money(); _driverRate = Money(); _secondTruck = Money(); _secondDriver = Money(); _storageRate = Money();
         _admin = Money(); _fuel = Money(); _gate = Money(); _afterHours = Money();
@@ -236,7 +236,7 @@ public sealed class SettingsForm : Form
     }
     private void SaveAndImport()
     {
-        // Seeding runs before Save because it may update _loadedZip, and Save writes that value
+        // Seeding runs before Save because it may update _lastSeededZip, and Save writes that value
         // back as LastSeededAgencyZip. Reversing the order would persist the previous seeded ZIP.
         var seedNote = SeedAgenciesIfNeeded();
         Save();
@@ -317,22 +317,22 @@ public sealed class SettingsForm : Form
 
         // This holds the ZIP that was last seeded, normalized, so a repeat save of the same ZIP
         // can return no message instead of repeating "already on your list".
-        var previousLoaded = Services.ZipLocationService.NormalizeZip(_loadedZip);
+        var previousSeeded = Services.ZipLocationService.NormalizeZip(_lastSeededZip);
         var added = new Services.AgencySeedService(_app.Lookups).SeedFromZip(newZip, out var location);
-        // A negative count or a null location both mean the ZIP lookup failed. _loadedZip is left
+        // A negative count or a null location both mean the ZIP lookup failed. _lastSeededZip is left
         // untouched in that case, so the last good seeded ZIP stays on record.
         if (added < 0 || location == null)
             return "ZIP " + newZip + " wasn’t found in the ZIP database — agency list was not updated.";
 
         // This is recorded only after a successful lookup, even when nothing new was added, so the
         // next save can tell whether the ZIP changed.
-        _loadedZip = newZip;
+        _lastSeededZip = newZip;
 
         // Zero additions only report when the ZIP differs from the last seeded one. Re-saving an
         // unchanged ZIP stays silent.
         if (added == 0)
         {
-            if (!string.Equals(previousLoaded, newZip, StringComparison.Ordinal))
+            if (!string.Equals(previousSeeded, newZip, StringComparison.Ordinal))
                 return "Agency suggestions for " + location.Value.County + " County were already on your list.";
             return "";
         }
@@ -591,7 +591,7 @@ public sealed class SettingsForm : Form
         _businessName.Text = settings.BusinessName;
         _businessAddress.Text = settings.BusinessAddress;
         _businessZip.Text = settings.BusinessZip;
-        _loadedZip = settings.LastSeededAgencyZip;
+        _lastSeededZip = settings.LastSeededAgencyZip;
         _businessPhone.Text = settings.BusinessPhone;
         // Every numeric field is clamped on load, so old or hand-edited settings cannot break
         // opening the form.
@@ -631,7 +631,7 @@ public sealed class SettingsForm : Form
             BusinessAddress = _businessAddress.Text.Trim(),
             BusinessZip = businessZip,
             BusinessPhone = _businessPhone.Text.Trim(),
-            LastSeededAgencyZip = Services.ZipLocationService.NormalizeZip(_loadedZip) ?? "",
+            LastSeededAgencyZip = Services.ZipLocationService.NormalizeZip(_lastSeededZip) ?? "",
             TruckRate = _truckRate.Value,
             DriverRate = _driverRate.Value,
             SecondTruckFee = _secondTruck.Value,
