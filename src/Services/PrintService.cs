@@ -160,8 +160,8 @@ public static class PrintService
                         table.Header(h =>
                         {
                             // The number of header cells must match the six column definitions.
-                            void dc(string t) => h.Cell().BorderBottom(1).Padding(3).Text(t).SemiBold();
-                            dc("Case #"); dc("Vehicle"); dc("VIN"); dc("Days"); dc("Tow date"); dc("Balance");
+                            void HeaderCell(string t) => h.Cell().BorderBottom(1).Padding(3).Text(t).SemiBold();
+                            HeaderCell("Case #"); HeaderCell("Vehicle"); HeaderCell("VIN"); HeaderCell("Days"); HeaderCell("Tow date"); HeaderCell("Balance");
                         });
                         // Each vehicle adds six cells in the same order as the header, or every
                         // later row shifts.
