@@ -498,7 +498,7 @@ VALUES ($caseId, $name, $path, $kind, $added, $size);";
     private static VehicleCase ReadCase(SqliteDataReader reader)
     {
         // Reads a nullable text column, returning null for SQL NULL instead of throwing.
-        static string? S(SqliteDataReader r, string name)
+        static string? TextOrNull(SqliteDataReader r, string name)
         {
             var ord = r.GetOrdinal(name);
             return r.IsDBNull(ord) ? null : r.GetString(ord);
@@ -540,10 +540,10 @@ VALUES ($caseId, $name, $path, $kind, $added, $size);";
             DocIdReceived = reader.GetInt32(reader.GetOrdinal("doc_id")) == 1,
             ReleaseOverrideReason = reader.GetString(reader.GetOrdinal("release_override_reason")),
         };
-        var af = S(reader, "abandoned_flagged_utc"); c.AbandonedFlaggedUtc = af is null ? null : DateTime.Parse(af, null, DateTimeStyles.RoundtripKind);
-        var rl = S(reader, "released_utc"); c.ReleasedUtc = rl is null ? null : DateTime.Parse(rl, null, DateTimeStyles.RoundtripKind);
-        var pu = S(reader, "picked_up_utc"); c.PickedUpUtc = pu is null ? null : DateTime.Parse(pu, null, DateTimeStyles.RoundtripKind);
-        var di = S(reader, "disposed_utc"); c.DisposedUtc = di is null ? null : DateTime.Parse(di, null, DateTimeStyles.RoundtripKind);
+        var af = TextOrNull(reader, "abandoned_flagged_utc"); c.AbandonedFlaggedUtc = af is null ? null : DateTime.Parse(af, null, DateTimeStyles.RoundtripKind);
+        var rl = TextOrNull(reader, "released_utc"); c.ReleasedUtc = rl is null ? null : DateTime.Parse(rl, null, DateTimeStyles.RoundtripKind);
+        var pu = TextOrNull(reader, "picked_up_utc"); c.PickedUpUtc = pu is null ? null : DateTime.Parse(pu, null, DateTimeStyles.RoundtripKind);
+        var di = TextOrNull(reader, "disposed_utc"); c.DisposedUtc = di is null ? null : DateTime.Parse(di, null, DateTimeStyles.RoundtripKind);
         c.CreatedUtc = DateTime.Parse(reader.GetString(reader.GetOrdinal("created_utc")), null, DateTimeStyles.RoundtripKind);
         c.UpdatedUtc = DateTime.Parse(reader.GetString(reader.GetOrdinal("updated_utc")), null, DateTimeStyles.RoundtripKind);
         return c;
